@@ -596,6 +596,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
             int iCatchmentNo = _delineationData.GetCatchmentNumberById(id);
 
             catchmentRaster.ClearCatchment(iCatchmentNo);
+            _delineationData.CatchmentIdHash.Remove(iCatchmentNo);
         }
 
 
