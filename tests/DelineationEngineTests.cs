@@ -292,6 +292,7 @@ public class DelineationEngineTests
         List<WellKnownMultiPolygon> shapes = engine.UpdateCatchmentShapesByOutlet(new List<string> { "C1" });
         Assert.Single(shapes.Single().Polygons);
         Assert.Equal(cells, Cells(engine, "C1"));
+        Assert.Single(engine.DelineationData.CatchmentIdHash.Values.Cast<string>(), id => id == "C1");
         engine.RemoveCatchment("C1");
         Assert.DoesNotContain(Enumerable.Range(0, 81), i => engine.DelineationData.CatchmentRaster.IsCatchment(i % 9, i / 9));
     }
