@@ -133,7 +133,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Data
                 }
             }
 
-            // Each cell is reached from the lowest cell around it, no lower than that
+            // Lowest first: each cell is reached from a cell around it and lies no lower than that on the filled surface
             int popped = 0;
             while (queue.TryDequeue(out int i, out _))
             {
