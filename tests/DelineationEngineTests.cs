@@ -254,6 +254,8 @@ public class DelineationEngineTests
         DelineationEngine engine = Prepared(Valley());
         engine.AddCatchmentFromDownstreamPoint(Cell(4, 1), "C1", false, out _, out _, out _);
         List<int> before = Cells(engine, "C1");
+        Assert.False(engine.AddCatchmentFromDownstreamPoint(Cell(4, 3), "C2", false, out _, out _, out _));
+        Assert.Equal(before, Cells(engine, "C1"));
         Assert.True(engine.AddCatchmentFromDownstreamPoint(Cell(6, 5), "C2", false, out WellKnownMultiPolygon newShape, out string updatedId, out WellKnownMultiPolygon updatedShape));
 
         List<int> side = before.Where(i => DrainsTo(engine, i % 9, i / 9, Cell(6, 5))).ToList();
@@ -309,6 +311,7 @@ public class DelineationEngineTests
         engine.UpdateCatchmentByPolygon("C1", shape);
 
         Assert.Equal(new[] { 3, 4, 5, 12, 13, 14 }, Cells(engine, "C1"));
+        Assert.Single(engine.DelineationData.CatchmentIdHash.Values.Cast<string>(), id => id == "C1");
         Assert.False(engine.CanAddCatchmentAtPoint(Cell(4, 1)));
     }
 }

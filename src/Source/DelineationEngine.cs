@@ -485,6 +485,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
                         pixelsInsideCatchment.Add(eightPoint);
                 }
 
+                // An outlet refused in a lake leaves the catchment as it is
+                if (allowCatchmentOutletInLake == false && _delineationData.LakeRaster.IsLake(ix, iy))
+                    return false;
                 catchmentRaster.ClearCatchment(inewCatchmentNo);
                 int newCatchmentNo = 0;
                 if (catchmentRaster.AddCatchmentFromDownstreamPixel(allowCatchmentOutletInLake, ix, iy, ref newCatchmentNo) == false)
@@ -659,6 +662,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
                 catchmentPixel.FloorY);
 
             catchmentRaster.ClearCatchment(catchmentNum);
+            _delineationData.CatchmentIdHash.Remove(catchmentNum);
             AddNewCatchmentFromPolygon(newCatchmentShape, catchmentPoint, catchmentId);
         }
     }
