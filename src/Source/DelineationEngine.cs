@@ -578,14 +578,14 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
         {
             bool flagCanAddCatchment = true;
 
-            Pixel eastPixel = _delineationData.CatchmentRaster.MapToPixel(downstreamPoint.X, downstreamPoint.Y);
+            Pixel downstreamPixel = _delineationData.CatchmentRaster.MapToPixel(downstreamPoint.X, downstreamPoint.Y);
 
             /* Condition #1 - cannot add catchment if there is already an catchment outlet */
-            if (_delineationData.CatchmentRaster.IsCatchmentOutlet(eastPixel))
+            if (_delineationData.CatchmentRaster.IsCatchmentOutlet(downstreamPixel))
                 flagCanAddCatchment = false;
 
             /* Condition #2 - cannot add catchment if the pixel is undefined */
-            float elevation = _delineationData.ElevationRaster.GetZValue(eastPixel);
+            float elevation = _delineationData.ElevationRaster.GetZValue(downstreamPixel);
             if (elevation == _delineationData.ElevationRaster.DelVal)
                 flagCanAddCatchment = false;
 
