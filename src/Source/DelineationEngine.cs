@@ -471,9 +471,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
             if (pointIsInsideCatchment)
             {
                 // Get catchment number of current catchment
-                int inewCatchmentNo = catchmentRaster.GetCatchmentNumber(ix, iy);
-                List<Pixel> pixelsBeforeClearCatchment = catchmentRaster.GetPixelsByCatchmentNo(inewCatchmentNo);
-                Pixel outletPixelBeforeClearCatchment = catchmentRaster.GetOutletPixelByCatchmentNo(inewCatchmentNo);
+                int iCurrentCatchmentNo = catchmentRaster.GetCatchmentNumber(ix, iy);
+                List<Pixel> pixelsBeforeClearCatchment = catchmentRaster.GetPixelsByCatchmentNo(iCurrentCatchmentNo);
+                Pixel outletPixelBeforeClearCatchment = catchmentRaster.GetOutletPixelByCatchmentNo(iCurrentCatchmentNo);
 
                 List<Pixel> eightArountLocations = DirectionRaster.GetEightCompassDirectionPixels(new Pixel(ix, iy));
                 List<Pixel> pixelsInsideCatchment = new List<Pixel>(8);
@@ -481,14 +481,14 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
                 {
                     int ixEight = eightPoint.FloorX;
                     int iyEight = eightPoint.FloorY;
-                    if (catchmentRaster.IsInside(ixEight, iyEight) && catchmentRaster.GetCatchmentNumber(ixEight, iyEight) == inewCatchmentNo)
+                    if (catchmentRaster.IsInside(ixEight, iyEight) && catchmentRaster.GetCatchmentNumber(ixEight, iyEight) == iCurrentCatchmentNo)
                         pixelsInsideCatchment.Add(eightPoint);
                 }
 
                 // An outlet refused in a lake leaves the catchment as it is
                 if (allowCatchmentOutletInLake == false && _delineationData.LakeRaster.IsLake(ix, iy))
                     return false;
-                catchmentRaster.ClearCatchment(inewCatchmentNo);
+                catchmentRaster.ClearCatchment(iCurrentCatchmentNo);
                 int newCatchmentNo = 0;
                 if (catchmentRaster.AddCatchmentFromDownstreamPixel(allowCatchmentOutletInLake, ix, iy, ref newCatchmentNo) == false)
                     return false;
@@ -499,7 +499,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
                 newCatchmentShape = catchmentRaster.GetCatchmentShapeFromPixelInsideCatchment(ix, iy);
 
                 updatedCatchmentShape = new WellKnownMultiPolygon();
-                updatedCatchmentId = DelineationData.CatchmentIdHash[inewCatchmentNo] as string;
+                updatedCatchmentId = DelineationData.CatchmentIdHash[iCurrentCatchmentNo] as string;
 
                 foreach (Pixel point in pixelsBeforeClearCatchment)
                 {
@@ -516,7 +516,7 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
                         // traverse this catchmentshape
                         WellKnownMultiPolygon catchmentMP = catchmentRaster.GetCatchmentShapeFromPixelInsideCatchment(point.FloorX,
                                                                                          point.FloorY);
-                        catchmentRaster.MarkPixelsInsidePolygon(catchmentMP, inewCatchmentNo);
+                        catchmentRaster.MarkPixelsInsidePolygon(catchmentMP, iCurrentCatchmentNo);
                         foreach (WellKnownPolygon polygon in catchmentMP.Polygons)
                         {
                             updatedCatchmentShape.Polygons.Add(polygon);
@@ -524,10 +524,10 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
                     }
                 }
                 catchmentRaster.ClearCatchment(-999);
-                catchmentRaster.ClearCatchment(inewCatchmentNo);
+                catchmentRaster.ClearCatchment(iCurrentCatchmentNo);
 
-                if (DelineationData.CatchmentIdHash.Contains(inewCatchmentNo))
-                    DelineationData.CatchmentIdHash.Remove(inewCatchmentNo);
+                if (DelineationData.CatchmentIdHash.Contains(iCurrentCatchmentNo))
+                    DelineationData.CatchmentIdHash.Remove(iCurrentCatchmentNo);
                 int iOld = 0;
                 catchmentRaster.AddCatchment(updatedCatchmentShape, catchmentRaster.PixelCoordToMapPoint(outletPixelBeforeClearCatchment.ix, outletPixelBeforeClearCatchment.iy), ref iOld);
                 DelineationData.CatchmentIdHash.Add(iOld, updatedCatchmentId);
