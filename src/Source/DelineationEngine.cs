@@ -191,9 +191,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
             int iy = upstreamPixel.FloorY;
 
             // Check direction and branchraster
-            DirectionRaster.directionEnum dir2;
-            dir2 = _delineationData.DirectionRaster.GetDirection(ix, iy);
-            if (dir2 == DirectionRaster.directionEnum.undefined || dir2 == DirectionRaster.directionEnum.noFlow || _delineationData.BranchRaster.IsBranchPixel(ix, iy))
+            DirectionRaster.directionEnum dir;
+            dir = _delineationData.DirectionRaster.GetDirection(ix, iy);
+            if (dir == DirectionRaster.directionEnum.undefined || dir == DirectionRaster.directionEnum.noFlow || _delineationData.BranchRaster.IsBranchPixel(ix, iy))
                 return null;
 
             // Get the branch geometry from pixel geometry and create a baseFeature object for the database
@@ -627,18 +627,18 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
 
             for (int i = 0; i < catchmentIdList.Count; i++)
             {
-                Pixel pixelTMP = catchmentPixelList[i];
-                Point pointTMP1 = DelineationData.CatchmentRaster.PixelCoordToMapPoint(pixelTMP.ix, pixelTMP.iy);
+                Pixel outletPixel = catchmentPixelList[i];
+                Point outletPoint = DelineationData.CatchmentRaster.PixelCoordToMapPoint(outletPixel.ix, outletPixel.iy);
                 string id = catchmentIdList[i];
                 bool allowCatchmentOutletInLake = true;
-                AddCatchmentFromDownstreamPoint(pointTMP1, id, allowCatchmentOutletInLake, out WellKnownMultiPolygon newCatchmentShape, out string updatedCatchmentId, out WellKnownMultiPolygon updatedCatchmentShape);
+                AddCatchmentFromDownstreamPoint(outletPoint, id, allowCatchmentOutletInLake, out WellKnownMultiPolygon newCatchmentShape, out string updatedCatchmentId, out WellKnownMultiPolygon updatedCatchmentShape);
             }
 
             //最終的分水岭形状数据
-            foreach (Pixel pixelTMP in catchmentPixelList)
+            foreach (Pixel outletPixel in catchmentPixelList)
             {
                 //查找对应分水岭的分水岭出口点的codeID
-                WellKnownMultiPolygon catchmentMP = DelineationData.CatchmentRaster.GetCatchmentShapeFromPixelInsideCatchment(pixelTMP.FloorX, pixelTMP.FloorY);
+                WellKnownMultiPolygon catchmentMP = DelineationData.CatchmentRaster.GetCatchmentShapeFromPixelInsideCatchment(outletPixel.FloorX, outletPixel.FloorY);
                 resultList.Add(catchmentMP);
             }
 
