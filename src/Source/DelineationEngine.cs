@@ -475,9 +475,9 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
                 List<Pixel> pixelsBeforeClearCatchment = catchmentRaster.GetPixelsByCatchmentNo(iCurrentCatchmentNo);
                 Pixel outletPixelBeforeClearCatchment = catchmentRaster.GetOutletPixelByCatchmentNo(iCurrentCatchmentNo);
 
-                List<Pixel> eightArountLocations = DirectionRaster.GetEightCompassDirectionPixels(new Pixel(ix, iy));
+                List<Pixel> eightAroundLocations = DirectionRaster.GetEightCompassDirectionPixels(new Pixel(ix, iy));
                 List<Pixel> pixelsInsideCatchment = new List<Pixel>(8);
-                foreach (Pixel eightPoint in eightArountLocations)
+                foreach (Pixel eightPoint in eightAroundLocations)
                 {
                     int ixEight = eightPoint.FloorX;
                     int iyEight = eightPoint.FloorY;
@@ -503,8 +503,8 @@ namespace LANNOLOR.MHydro.CatchmentDelineation.Engine
 
                 foreach (Pixel point in pixelsBeforeClearCatchment)
                 {
-                    int catmentNo = catchmentRaster.GetCatchmentNumber(point.FloorX, point.FloorY);
-                    if (catmentNo != newCatchmentNo)
+                    int catchmentNo = catchmentRaster.GetCatchmentNumber(point.FloorX, point.FloorY);
+                    if (catchmentNo != newCatchmentNo)
                         catchmentRaster.SetCatchmentNumber(-999, point.FloorX, point.FloorY);
                 }
 
